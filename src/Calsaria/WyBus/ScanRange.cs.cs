@@ -1,0 +1,54 @@
+namespace Calsaria.WyBus
+{
+    public class ScanRange
+    {
+        public byte From;
+        public byte To;
+        public WyBusProtocolType Protocol;
+        public string[] PortUrls;
+
+        /// <summary>
+        /// Interfaces are turned into port URLs up front, so only URLs are stored.
+        /// </summary>
+        public ScanRange(byte from, byte to, WyBusProtocolType protocol, params WyBusInterface[] interfaces)
+        {
+            string[] strArray = Module1.GetInterfaceUrls(interfaces);
+            this.From = from;
+            this.To = to;
+            this.Protocol = protocol;
+            this.PortUrls = strArray;
+        }
+
+        /// <summary>
+        /// From and To are bytes, so addresses run 0 to 255; a scan of 1 to 10 covers ten
+        /// addresses. The range is stored as given.
+        /// </summary>
+        public ScanRange(byte from, byte to, WyBusProtocolType protocol, params string[] portUrls)
+        {
+            this.From = from;
+            this.To = to;
+            this.Protocol = protocol;
+            this.PortUrls = portUrls;
+        }
+
+        /// <summary>
+        /// Without a protocol, the range applies to all protocols.
+        /// </summary>
+        public ScanRange(byte from, byte to, params WyBusInterface[] interfaces)
+        {
+            string[] strArray = Module1.GetInterfaceUrls(interfaces);
+            this.From = from;
+            this.To = to;
+            this.Protocol = WyBusProtocolType.All;
+            this.PortUrls = strArray;
+        }
+
+        public ScanRange(byte from, byte to, params string[] portUrls)
+        {
+            this.From = from;
+            this.To = to;
+            this.Protocol = WyBusProtocolType.All;
+            this.PortUrls = portUrls;
+        }
+    }
+}
