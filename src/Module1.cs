@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyTitle("WyBusCLR")]
 [assembly: AssemblyVersion("2.3.17.120")]
 
-internal static class Module1
+internal static partial class Module1
 {
 	internal static string[] GetInterfaceUrls(params Calsaria.WyBus.WyBusInterface[] ifaces)
 	{
@@ -44,5 +44,38 @@ internal static class Module1
 		{
 			bus.RaiseOnProgressUpdateEvent(progress);
 		}
+	}
+
+	// The callbacks below take the same pointer as RaiseProgressFromHandle and drop the report
+	// when the bus has been collected.
+	private static unsafe Calsaria.WyBus.WyBus BusFromHandle(void* instance)
+	{
+		return (Calsaria.WyBus.WyBus)GCHandle.FromIntPtr(new IntPtr(instance)).Target;
+	}
+
+	internal static unsafe void RaiseDeviceFoundFromHandle(void* instance, wyBusLib.TDeviceInfo* pDeviceInfo)
+	{
+		BusFromHandle(instance)?.RaiseOnDeviceFoundEvent(pDeviceInfo);
+	}
+
+	internal static unsafe void RaiseDeviceRemovedFromHandle(void* instance, string url)
+	{
+		Calsaria.WyBus.WyBus bus = BusFromHandle(instance);
+		bus?.RaiseOnDeviceRemovedEventCLR(bus.GetDevice(url));
+	}
+
+	internal static unsafe void RaiseNewValueFromHandle(void* instance, string deviceName, wyBusLib.EReadOption valueType, uint seqNr, double value, DateTime timeStamp, Calsaria.WyBus.WyBusValueStatus status)
+	{
+		BusFromHandle(instance)?.RaiseOnNewValueReceivedEvent(deviceName, valueType, seqNr, value, timeStamp, status);
+	}
+
+	internal static unsafe void RaiseDeviceStatusFromHandle(void* instance, string deviceName, Calsaria.WyBus.EWyBusDeviceStatus status)
+	{
+		BusFromHandle(instance)?.RaiseDeviceStatusEvent(deviceName, status);
+	}
+
+	internal static unsafe void RaiseKeyPressedFromHandle(void* instance, Calsaria.WyBus.WyBusKeyType keyType, string keyValue)
+	{
+		BusFromHandle(instance)?.RaiseOnKeyPressedEvent(keyType, keyValue);
 	}
 }

@@ -604,10 +604,9 @@ namespace Calsaria.WyBus
             }
             else
             {
-                // The cast requires the named device to be a measuring device; a device of another
-                // type throws InvalidCastException here. An unknown name gives null, and the
-                // status is then dropped without raising the event.
-                WyBusMeasuringDevice device = (WyBusMeasuringDevice)GetDevice(deviceName);
+                // Any device type is reported. An unknown name gives null, and the status is then
+                // dropped without raising the event.
+                WyBusDevice device = GetDevice(deviceName);
                 if (device != null)
                 {
                     DeviceStatus deviceStatus = this.deviceStatus;
@@ -769,8 +768,8 @@ namespace Calsaria.WyBus
         public WyBusInterface GetInterface(string interfaceName)
         {
             bool isUrl = false;
-            // The input is lowercased before both comparisons. URLs are lowercased on both sides;
-            // Name is compared as stored.
+            // The input is lowercased before both comparisons, so URLs and names are both
+            // compared lowercased on both sides.
             interfaceName = interfaceName.ToLower();
             Match match = m_reUrlCheck.Match(interfaceName);
             if (match.Success)
@@ -788,7 +787,7 @@ namespace Calsaria.WyBus
                         return wyBusInterface;
                     }
                 }
-                else if (wyBusInterface.Name.Equals(interfaceName))
+                else if (wyBusInterface.Name.ToLower().Equals(interfaceName))
                 {
                     return wyBusInterface;
                 }
@@ -864,9 +863,8 @@ namespace Calsaria.WyBus
         {
             ScanRange[] scanRanges = new ScanRange[4];
             scanRanges[0] = new ScanRange((byte)1, (byte)20, WyBusProtocolType.Standard, portUrls);
-            // The asynchronous scan covers Extended addresses 100 to 120 only, for example 21
-            // addresses rather than 120.
-            scanRanges[1] = new ScanRange((byte)100, (byte)120, WyBusProtocolType.Extended, portUrls);
+            // The asynchronous scan covers the same ranges as the synchronous one.
+            scanRanges[1] = new ScanRange((byte)1, (byte)120, WyBusProtocolType.Extended, portUrls);
             scanRanges[2] = new ScanRange((byte)1, (byte)1, WyBusProtocolType.BtBLE, portUrls);
             scanRanges[3] = new ScanRange((byte)1, (byte)1, WyBusProtocolType.BtLegacy, portUrls);
             return ListDevicesAsync(scanDoneCallback, scanRanges);

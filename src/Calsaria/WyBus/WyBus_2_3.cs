@@ -204,6 +204,20 @@ public class WyBusInterface {
         }
     }
 
+    /// <summary>
+    /// The type name is the port type's name; the comport name is the port's name.
+    /// </summary>
+    internal WyBusInterface(WyBus wyBus, ulong portId, string url, string name, string description, WyBusSerialPortType portType) {
+        _wyBus = wyBus;
+        _portId = portId;
+        _url = url;
+        _name = name;
+        _typeName = portType.ToString();
+        _description = description;
+        _comportName = name;
+        _portType = portType;
+    }
+
     public bool IsCalsariaPort {
         [return: MarshalAs(UnmanagedType.U1)]
         get {
@@ -416,9 +430,21 @@ public class CWyBusVersion
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
 	[global::System.Runtime.CompilerServices.SpecialName]
-	public static bool op_Equality(CWyBusVersion a, CWyBusVersion b)
+	public static bool operator ==(CWyBusVersion a, CWyBusVersion b)
 	{
 		return a.m_ver == b.m_ver;
+	}
+	public static bool operator !=(CWyBusVersion a, CWyBusVersion b)
+	{
+		return !(a == b);
+	}
+	/// <summary>
+	/// The major version from bits 24 and up, then the minor from bits 8-15 as two digits, so a
+	/// decimal 312 reads 3.12.
+	/// </summary>
+	public override string ToString()
+	{
+		return string.Format("{0}.{1:D2}", this.m_ver >> 24, (this.m_ver >> 8) & 0xFFUL);
 	}
 	private ulong m_ver;
 	private bool m_isAlphaRelease;
