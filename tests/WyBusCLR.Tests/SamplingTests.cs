@@ -53,9 +53,11 @@ namespace WyBusCLR.Tests
             WyBus bus = TestBus.Scanned();
             WyBusMeasuringDevice device = bus.GetMeasuringDevice("A1001");
             bus.StartSampling(WyBusValueType.Angle, TimeSpan.FromMilliseconds(10), TimeSpan.FromMilliseconds(100), device);
-            TestBus.WaitFor(() => device.GetSampledAngles().Count >= 15);
+            // The buffer has dropped its first fifteen samples.
+            TestBus.WaitFor(() => device.GetSampledAngles().FirstOrDefault()?.SequenceNumber >= 15);
             bus.StopSampling();
             List<WyBusValue> sampled = device.GetSampledAngles();
+            Assert.True(sampled[0].SequenceNumber >= 15);
             DateTime newest = sampled.Last().TimeStamp;
             Assert.All(sampled, value => Assert.True(value.TimeStamp >= newest.AddMilliseconds(-100)));
             DateTime middle = sampled[sampled.Count / 2].TimeStamp;
