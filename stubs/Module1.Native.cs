@@ -361,11 +361,16 @@ internal static partial class Module1
     /// <summary>
     /// A device accepts a firmware made for its channel type and hardware revision.
     /// </summary>
+    private static bool Accepts(SimDevice device, WyBusChannelType deviceType, string hwRevision)
+    {
+        return WyBusDevice.getDeviceTypeFromTypeName(device.TypeName) == deviceType && device.Hardware == hwRevision;
+    }
+
     internal static EError CheckFirmware(ulong handle, string url, WyBusChannelType deviceType, string hwRevision, out bool accepted)
     {
         SimDevice device;
         EError error = SimBus.Find(handle, url, out device, true);
-        accepted = error == 0 && WyBusDevice.getDeviceTypeFromTypeName(device.TypeName) == deviceType && device.Hardware == hwRevision;
+        accepted = error == 0 && Accepts(device, deviceType, hwRevision);
         return error;
     }
 
@@ -374,11 +379,9 @@ internal static partial class Module1
     /// </summary>
     internal static EError UpdateFirmware(ulong handle, string url, WyBusChannelType deviceType, string hwRevision, ulong version)
     {
-        bool accepted;
-        EError error = CheckFirmware(handle, url, deviceType, hwRevision, out accepted);
         SimDevice device;
-        SimBus.Find(handle, url, out device, true);
-        if (error == 0 && accepted)
+        EError error = SimBus.Find(handle, url, out device, true);
+        if (error == 0 && Accepts(device, deviceType, hwRevision))
         {
             return device.Bus.UpdateFirmware(device, version);
         }
