@@ -19,13 +19,13 @@ internal class SimPort
 internal class SimDevice
 {
     public SimBus Bus;
-    public string Url, PortUrl, Name, Serial, TypeName, Hardware, Parent;
+    public string Url, PortUrl, Name, Serial, TypeName, Hardware, Parent, Postfix;
     public byte Address, SubAddress;
     public WyBusProtocolType Protocol;
     public ulong Firmware;
     public double AngleValue, Temperature, F1, F2;
     public uint TemperatureCount;
-    public int MinGateTime, MaxGateTime, GateTime;
+    public int MinGateTime, MaxGateTime, GateTime, BaseLength;
 
     // What the library writes to the device.
     public double RelativeOffset, AbsoluteOffset, Coefficient;
@@ -301,7 +301,9 @@ internal unsafe class SimBus
             F1 = Number(values, "f1"),
             F2 = Number(values, "f2"),
             MinGateTime = int.Parse(Value(values, "mingatetime", "0")),
-            MaxGateTime = int.Parse(Value(values, "maxgatetime", "0"))
+            MaxGateTime = int.Parse(Value(values, "maxgatetime", "0")),
+            BaseLength = int.Parse(Value(values, "baselength", "0")),
+            Postfix = Value(values, "postfix", "")
         };
     }
 
@@ -393,6 +395,7 @@ internal unsafe class SimBus
         Put(info.typeName, device.TypeName, 32);
         Put(info.parentSerialNumber, device.Parent, 32);
         Put(info.hardwareRevision, device.Hardware, 16);
+        Put(info.subDevicePostfix, device.Postfix, 16);
         info.deviceId = devices.IndexOf(device) + 1;
         info.address = device.Address;
         info.subAddress = device.SubAddress;
@@ -404,6 +407,7 @@ internal unsafe class SimBus
         info.isProxyDevice = device.Serial != "" && devices.Exists(other => other.Parent == device.Serial);
         info.minGateTime = device.MinGateTime;
         info.maxGateTime = device.MaxGateTime;
+        info.baseLength = device.BaseLength;
         return info;
     }
 

@@ -60,6 +60,7 @@ namespace wyBusLib
         public fixed char typeName[32];
         public fixed char parentSerialNumber[32];
         public fixed char hardwareRevision[16];
+        public fixed char subDevicePostfix[16];
         public int deviceId;
         public byte address;
         public byte subAddress;
@@ -70,5 +71,6 @@ namespace wyBusLib
         public bool isProxyDevice;
         public int minGateTime;
         public int maxGateTime;
+        public int baseLength;
     }
 }

@@ -66,7 +66,8 @@ namespace WyBusCLR.Tests
         [Fact]
         public void KeepsMemoryAndSettingsWithinTheirBounds()
         {
-            WyBusMeasuringDevice device = TestBus.Scanned().GetMeasuringDevice("A1001");
+            WyBus bus = TestBus.Scanned();
+            WyBusMeasuringDevice device = bus.GetMeasuringDevice("A1001");
             device.WriteEepromData(250, 1, 2, 3, 4, 5, 6);
             Assert.Equal(new byte[] { 2, 3, 4, 5, 6 }, device.ReadEepromData(251, 5));
             AssertFails(wyBusLib.EError.EOutOfRange, () => device.ReadEepromData(251, 6));
@@ -79,7 +80,11 @@ namespace WyBusCLR.Tests
 
             device.Restart(true);
             AssertFails(wyBusLib.EError.EBootloaderActive, () => device.ReadAngle());
+            bus.ListDevices();
+            Assert.Equal(WyBusDeviceStatus.Bootloader, device.DeviceStatus);
             device.Restart(false);
+            bus.ListDevices();
+            Assert.Equal(WyBusDeviceStatus.Ok, device.DeviceStatus);
             Assert.Equal(0.5, device.ReadAngle().Value);
         }
 

@@ -41,6 +41,9 @@ namespace WyBusCLR.Tests
             Assert.False(bus.IsSearching);
             bus.dumpStatus();
             Assert.Contains("rs485://com1:8.1: BlueLEVEL A1002, serial A1002, firmware 3.12", File.ReadAllText(logFile));
+            bus.clearDeviceList();
+            bus.ListDevices();
+            Assert.Equal("3.12", bus.GetDevice("A1002").Version);
         }
 
         [Fact]

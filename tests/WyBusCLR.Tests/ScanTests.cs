@@ -106,6 +106,8 @@ namespace WyBusCLR.Tests
             WyBusDevice blueLevel = bus.GetDevice(3);
             Assert.IsType<WyBusDeviceBlueLEVEL>(blueLevel);
             Assert.Equal("Z100-Y", bus.GetDevice(3, 2).Name);
+            Assert.Equal(200, bus.GetDevice(3, 2).BaseLength);
+            Assert.Equal("-Y", bus.GetDevice(3, 2).SubDevicePostfix);
             Assert.Same(blueLevel, bus.GetDevice("A1001"));
             Assert.Same(blueLevel, bus.GetDevice("rs485://com1:3.1"));
             Assert.Equal("Sigma", bus.GetDevice("S7001").Name);

@@ -36,10 +36,12 @@ mingatetime=1
 maxgatetime=100
 
 [device rs485://com1:3.2]
-type=Zerotronic 3
+type=calsariaLEVEL Frame
 serial=Z100
 name=Z100-Y
 firmware=205
+baselength=200
+postfix=-Y
 
 [device rs485://com1:5.1]
 type=BlueMeter

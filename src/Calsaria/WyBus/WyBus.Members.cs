@@ -330,6 +330,10 @@ namespace Calsaria.WyBus
                 device = new WyBusDeviceFactory().CreateDevice(this, pDeviceInfo);
                 m_deviceObjList.Add(device);
             }
+            else
+            {
+                device.ReadDeviceInfo(pDeviceInfo);
+            }
             bool newDevice = !m_availableDevices.Contains(device);
             if (newDevice)
             {

@@ -5,18 +5,24 @@ namespace Calsaria.WyBus
 
     public abstract partial class WyBusDevice
     {
-        /// <summary>
-        /// Reads every field from the bus's device info; the channel type follows from the type
-        /// name and the interface from the URL.
-        /// </summary>
         internal unsafe WyBusDevice(WyBus wyBus, wyBusLib.TDeviceInfo* pDeviceInfo)
         {
             this._wyBus = wyBus;
+            this.ReadDeviceInfo(pDeviceInfo);
+        }
+
+        /// <summary>
+        /// Reads every field from the bus's device info, again for a device found again; the
+        /// channel type follows from the type name and the interface from the URL.
+        /// </summary>
+        internal unsafe void ReadDeviceInfo(wyBusLib.TDeviceInfo* pDeviceInfo)
+        {
             this._url = new string(pDeviceInfo->url);
             this._name = new string(pDeviceInfo->name);
             this._serialNumber = new string(pDeviceInfo->serialNumber);
             this._deviceTypeName = new string(pDeviceInfo->typeName);
             this._hardwareRevision = new string(pDeviceInfo->hardwareRevision);
+            this._subDevicePostfix = new string(pDeviceInfo->subDevicePostfix);
             this._channelType = getDeviceTypeFromTypeName(this._deviceTypeName);
             this._deviceId = pDeviceInfo->deviceId;
             this._address = pDeviceInfo->address;
@@ -27,6 +33,7 @@ namespace Calsaria.WyBus
             this._isProxyDevice = pDeviceInfo->isProxyDevice;
             this._minGateTime = pDeviceInfo->minGateTime;
             this._maxGateTime = pDeviceInfo->maxGateTime;
+            this._baseLength = pDeviceInfo->baseLength;
             this._deviceFeatures = new List<WyBusDeviceFeature>();
             foreach (WyBusDeviceFeature feature in Enum.GetValues(typeof(WyBusDeviceFeature)))
             {
@@ -35,7 +42,7 @@ namespace Calsaria.WyBus
                     this._deviceFeatures.Add(feature);
                 }
             }
-            this._interface = wyBus.GetInterface(this._url);
+            this._interface = this._wyBus.GetInterface(this._url);
             this.SetParentDevice(new string(pDeviceInfo->parentSerialNumber));
         }
     }
