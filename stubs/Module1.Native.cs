@@ -18,7 +18,7 @@ internal static partial class Module1
     /// <summary>
     /// Releases the bus: stops sampling and forgets it.
     /// </summary>
-    internal static void InitializeBus(ulong handle)
+    internal static void ReleaseBus(ulong handle)
     {
         SimBus.Release(handle);
     }
@@ -33,7 +33,7 @@ internal static partial class Module1
     /// <summary>
     /// The last progress, 0 to 100, of a scan or firmware update.
     /// </summary>
-    internal static int GetBusCount(ulong handle)
+    internal static int GetProgress(ulong handle)
     {
         SimBus bus = SimBus.Get(handle);
         return bus == null ? 0 : bus.Progress;
@@ -80,7 +80,7 @@ internal static partial class Module1
     /// <summary>
     /// Stops a running scan or firmware update early.
     /// </summary>
-    internal static void ResetBus(ulong handle)
+    internal static void CancelRunningCommand(ulong handle)
     {
         SimBus bus = SimBus.Get(handle);
         if (bus != null)
@@ -92,7 +92,7 @@ internal static partial class Module1
     /// <summary>
     /// Forgets the found devices, reporting each as removed.
     /// </summary>
-    internal static EError PauseBus(ulong handle)
+    internal static EError ClearDeviceList(ulong handle)
     {
         SimBus bus = SimBus.Get(handle);
         bus?.ForgetDevices();
@@ -113,7 +113,7 @@ internal static partial class Module1
     /// <summary>
     /// Ends a running detection; none runs on the simulated bus.
     /// </summary>
-    internal static EError GetLastErrorStatus(ulong handle)
+    internal static EError CancelDetectDeviceConnected(ulong handle)
     {
         return SimBus.Get(handle) == null ? EError.EInvalidHandle : EError.ENoError;
     }
@@ -121,7 +121,7 @@ internal static partial class Module1
     /// <summary>
     /// Writes the interfaces, devices and their state to the log.
     /// </summary>
-    internal static void DisposeBus(ulong handle)
+    internal static void DumpStatus(ulong handle)
     {
         SimBus.Get(handle)?.DumpStatus();
     }
@@ -129,7 +129,7 @@ internal static partial class Module1
     /// <summary>
     /// Writes the command in progress to the log.
     /// </summary>
-    internal static void CloseBus(ulong handle)
+    internal static void DumpRunningCommand(ulong handle)
     {
         SimBus.Get(handle)?.DumpRunningCommand();
     }
@@ -137,7 +137,7 @@ internal static partial class Module1
     /// <summary>
     /// Raises a trigger key press.
     /// </summary>
-    internal static void ShutdownBus(ulong handle)
+    internal static void SimulateTrigger(ulong handle)
     {
         SimBus.Get(handle)?.PressTrigger();
     }
@@ -398,7 +398,7 @@ internal static partial class Module1
     /// <summary>
     /// Stops sampling; enabling does nothing, as sampling starts with StartSampling.
     /// </summary>
-    internal static EError SetBusEnabled(ulong handle, bool enabled)
+    internal static EError SetSamplingEnabled(ulong handle, bool enabled)
     {
         SimBus bus = SimBus.Get(handle);
         if (bus != null && !enabled)
@@ -411,7 +411,7 @@ internal static partial class Module1
     /// <summary>
     /// Sets how many readings one angle sample averages.
     /// </summary>
-    internal static void SetLastErrorStatus(ulong handle, int ratio)
+    internal static void SetOversamplingRatio(ulong handle, int ratio)
     {
         SimBus bus = SimBus.Get(handle);
         if (bus != null)

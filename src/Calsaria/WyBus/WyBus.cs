@@ -299,7 +299,7 @@ namespace Calsaria.WyBus
 
         private void deInitializeBus()
         {
-            Module1.InitializeBus(this.m_wyBusHandle);
+            Module1.ReleaseBus(this.m_wyBusHandle);
             GC.KeepAlive(this);
         }
 
@@ -621,7 +621,7 @@ namespace Calsaria.WyBus
 
         internal int getProgress()
         {
-            int progress = Module1.GetBusCount(m_wyBusHandle);
+            int progress = Module1.GetProgress(m_wyBusHandle);
             GC.KeepAlive(this);
             return progress;
         }
@@ -644,14 +644,14 @@ namespace Calsaria.WyBus
             ulong wyBusHandle = m_wyBusHandle;
             if (wyBusHandle != 0ul)
             {
-                Module1.InitializeBus(wyBusHandle);
+                Module1.ReleaseBus(wyBusHandle);
                 m_wyBusHandle = 0ul;
             }
         }
 
         public void SetOversamplingRatio(int ratio)
         {
-            Module1.SetLastErrorStatus(m_wyBusHandle, ratio);
+            Module1.SetOversamplingRatio(m_wyBusHandle, ratio);
             GC.KeepAlive(this);
         }
 
@@ -872,13 +872,13 @@ namespace Calsaria.WyBus
 
         public void Cancel()
         {
-            Module1.ResetBus(m_wyBusHandle);
+            Module1.CancelRunningCommand(m_wyBusHandle);
             GC.KeepAlive(this);
         }
 
         public void clearDeviceList()
         {
-            wyBusLib.EError error = Module1.PauseBus(m_wyBusHandle);
+            wyBusLib.EError error = Module1.ClearDeviceList(m_wyBusHandle);
             // Any nonzero error code is thrown as a WyBusException that names no device.
             if (error != 0)
             {
@@ -923,7 +923,7 @@ namespace Calsaria.WyBus
 
         public void StopSampling()
         {
-            wyBusLib.EError error = Module1.SetBusEnabled(m_wyBusHandle, false);
+            wyBusLib.EError error = Module1.SetSamplingEnabled(m_wyBusHandle, false);
             // The selected devices are cleared before the error check, so the list is empty even
             // when stopping fails and an exception follows.
             m_selectedDevices = new WyBusMeasuringDevice[0];
@@ -937,7 +937,7 @@ namespace Calsaria.WyBus
         [EditorBrowsable(EditorBrowsableState.Advanced)]
         public void CancelDetectDeviceConnected()
         {
-            wyBusLib.EError error = Module1.GetLastErrorStatus(m_wyBusHandle);
+            wyBusLib.EError error = Module1.CancelDetectDeviceConnected(m_wyBusHandle);
             if (error != 0)
             {
                 // Any nonzero error code is thrown as a WyBusException that names no device.
@@ -962,19 +962,19 @@ namespace Calsaria.WyBus
 
         public void dumpStatus()
         {
-            Module1.DisposeBus(m_wyBusHandle);
+            Module1.DumpStatus(m_wyBusHandle);
             GC.KeepAlive(this);
         }
 
         public void dumpRunningCommand()
         {
-            Module1.CloseBus(m_wyBusHandle);
+            Module1.DumpRunningCommand(m_wyBusHandle);
             GC.KeepAlive(this);
         }
 
         public void TestSimulateTrigger()
         {
-            Module1.ShutdownBus(m_wyBusHandle);
+            Module1.SimulateTrigger(m_wyBusHandle);
             GC.KeepAlive(this);
         }
 
