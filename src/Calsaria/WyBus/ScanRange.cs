@@ -12,11 +12,10 @@ namespace Calsaria.WyBus
         /// </summary>
         public ScanRange(byte from, byte to, WyBusProtocolType protocol, params WyBusInterface[] interfaces)
         {
-            string[] strArray = Module1.GetInterfaceUrls(interfaces);
             this.From = from;
             this.To = to;
             this.Protocol = protocol;
-            this.PortUrls = strArray;
+            this.PortUrls = Module1.GetInterfaceUrls(interfaces);
         }
 
         /// <summary>
@@ -36,11 +35,10 @@ namespace Calsaria.WyBus
         /// </summary>
         public ScanRange(byte from, byte to, params WyBusInterface[] interfaces)
         {
-            string[] strArray = Module1.GetInterfaceUrls(interfaces);
             this.From = from;
             this.To = to;
             this.Protocol = WyBusProtocolType.All;
-            this.PortUrls = strArray;
+            this.PortUrls = Module1.GetInterfaceUrls(interfaces);
         }
 
         public ScanRange(byte from, byte to, params string[] portUrls)

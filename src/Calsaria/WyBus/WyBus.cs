@@ -363,7 +363,7 @@ namespace Calsaria.WyBus
                         measuringDevices.Add((WyBusMeasuringDevice)device);
                     }
                 }
-                measuringDevices.Sort(new Comparison<WyBusMeasuringDevice>(Module1.CompareDevicesByName));
+                measuringDevices.Sort(Module1.CompareDevicesByName);
                 GC.KeepAlive(this);
                 return measuringDevices;
             }
@@ -529,7 +529,7 @@ namespace Calsaria.WyBus
                 m_eventDispatcher.BeginInvoke(new _DeviceFoundAlways(RaiseOnDeviceFoundAlwaysEventCLR), new object[2]
                 {
                     device,
-                    (object)newDevice
+                    newDevice
                 });
             }
             else
@@ -641,10 +641,9 @@ namespace Calsaria.WyBus
         {
             // A zero handle means the bus is already de-initialized. The handle is zeroed
             // afterwards, so a second call does nothing.
-            ulong wyBusHandle = m_wyBusHandle;
-            if (wyBusHandle != 0ul)
+            if (m_wyBusHandle != 0ul)
             {
-                Module1.ReleaseBus(wyBusHandle);
+                Module1.ReleaseBus(m_wyBusHandle);
                 m_wyBusHandle = 0ul;
             }
         }
@@ -808,18 +807,17 @@ namespace Calsaria.WyBus
             // The synchronous scan covers Standard addresses 1 to 20 and Extended addresses 1 to
             // 120. The two Bluetooth types cover address 1 only.
             ScanRange[] scanRanges = new ScanRange[4];
-            scanRanges[0] = new ScanRange((byte)1, (byte)20, WyBusProtocolType.Standard, portUrls);
-            scanRanges[1] = new ScanRange((byte)1, (byte)120, WyBusProtocolType.Extended, portUrls);
-            scanRanges[2] = new ScanRange((byte)1, (byte)1, WyBusProtocolType.BtBLE, portUrls);
-            scanRanges[3] = new ScanRange((byte)1, (byte)1, WyBusProtocolType.BtLegacy, portUrls);
+            scanRanges[0] = new ScanRange(1, 20, WyBusProtocolType.Standard, portUrls);
+            scanRanges[1] = new ScanRange(1, 120, WyBusProtocolType.Extended, portUrls);
+            scanRanges[2] = new ScanRange(1, 1, WyBusProtocolType.BtBLE, portUrls);
+            scanRanges[3] = new ScanRange(1, 1, WyBusProtocolType.BtLegacy, portUrls);
             return ListDevices(scanRanges);
         }
 
         public List<WyBusDevice> ListDevices()
         {
             // An empty range array is passed through to the range overload.
-            ScanRange[] scanRanges = new ScanRange[0];
-            return ListDevices(scanRanges);
+            return ListDevices(new ScanRange[0]);
         }
 
         public AutoResetEvent ListDevicesAsync(ScanComplete scanDoneCallback, params ScanRange[] scanRanges)
@@ -828,10 +826,7 @@ namespace Calsaria.WyBus
             m_isSearching = true;
             if (m_listDevicesAutoResetEvent == null)
             {
-                AutoResetEvent autoResetEvent = new AutoResetEvent(false);
-                m_listDevicesAutoResetEvent = autoResetEvent;
-                // The new event starts unsignalled; Reset keeps it so.
-                autoResetEvent.Reset();
+                m_listDevicesAutoResetEvent = new AutoResetEvent(false);
             }
             if (m_listDevicesBackgroundWorker == null)
             {
@@ -862,11 +857,11 @@ namespace Calsaria.WyBus
         public AutoResetEvent ListDevicesAsync(ScanComplete scanDoneCallback, params string[] portUrls)
         {
             ScanRange[] scanRanges = new ScanRange[4];
-            scanRanges[0] = new ScanRange((byte)1, (byte)20, WyBusProtocolType.Standard, portUrls);
+            scanRanges[0] = new ScanRange(1, 20, WyBusProtocolType.Standard, portUrls);
             // The asynchronous scan covers the same ranges as the synchronous one.
-            scanRanges[1] = new ScanRange((byte)1, (byte)120, WyBusProtocolType.Extended, portUrls);
-            scanRanges[2] = new ScanRange((byte)1, (byte)1, WyBusProtocolType.BtBLE, portUrls);
-            scanRanges[3] = new ScanRange((byte)1, (byte)1, WyBusProtocolType.BtLegacy, portUrls);
+            scanRanges[1] = new ScanRange(1, 120, WyBusProtocolType.Extended, portUrls);
+            scanRanges[2] = new ScanRange(1, 1, WyBusProtocolType.BtBLE, portUrls);
+            scanRanges[3] = new ScanRange(1, 1, WyBusProtocolType.BtLegacy, portUrls);
             return ListDevicesAsync(scanDoneCallback, scanRanges);
         }
 
@@ -882,7 +877,7 @@ namespace Calsaria.WyBus
             // Any nonzero error code is thrown as a WyBusException that names no device.
             if (error != 0)
             {
-                throw new WyBusException((WyBusDevice)null, error);
+                throw new WyBusException(null, error);
             }
             GC.KeepAlive(this);
         }
@@ -892,9 +887,7 @@ namespace Calsaria.WyBus
             m_isSearching = true;
             if (m_listDevicesAutoResetEvent == null)
             {
-                AutoResetEvent autoResetEvent = new AutoResetEvent(false);
-                m_listDevicesAutoResetEvent = autoResetEvent;
-                autoResetEvent.Reset();
+                m_listDevicesAutoResetEvent = new AutoResetEvent(false);
             }
             if (m_listDevicesBackgroundWorker == null)
             {
@@ -930,7 +923,7 @@ namespace Calsaria.WyBus
             if (error != 0)
             {
                 // Any nonzero error code is thrown as a WyBusException that names no device.
-                throw new WyBusException((WyBusDevice)null, error);
+                throw new WyBusException(null, error);
             }
         }
 
@@ -941,15 +934,14 @@ namespace Calsaria.WyBus
             if (error != 0)
             {
                 // Any nonzero error code is thrown as a WyBusException that names no device.
-                throw new WyBusException((WyBusDevice)null, error);
+                throw new WyBusException(null, error);
             }
             GC.KeepAlive(this);
         }
 
         public static Bitmap GetDeviceIcon(string name)
         {
-            Assembly assembly = Assembly.GetExecutingAssembly();
-            ResourceManager resourceManager = new ResourceManager("WyBusCLR.Resource", assembly);
+            ResourceManager resourceManager = new ResourceManager("WyBusCLR.Resource", Assembly.GetExecutingAssembly());
             // A name with no matching resource falls back to the "elementSensor" icon. A new
             // ResourceManager is created on each call.
             Bitmap icon = (Bitmap)resourceManager.GetObject(name);

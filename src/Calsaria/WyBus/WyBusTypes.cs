@@ -39,42 +39,42 @@ public class WyBusValue {
     public bool isValid {
         [return: MarshalAs(UnmanagedType.U1)]
         get {
-            return _status == WyBusValueStatus.EStatusOk ? true : false;
+            return _status == WyBusValueStatus.EStatusOk;
         }
     }
 
     public bool Overrange {
         [return: MarshalAs(UnmanagedType.U1)]
         get {
-            return _status == WyBusValueStatus.EStatusOverrange ? true : false;
+            return _status == WyBusValueStatus.EStatusOverrange;
         }
     }
 
     public bool Underrange {
         [return: MarshalAs(UnmanagedType.U1)]
         get {
-            return _status == WyBusValueStatus.EStatusUnderrange ? true : false;
+            return _status == WyBusValueStatus.EStatusUnderrange;
         }
     }
 
     public bool BatLow {
         [return: MarshalAs(UnmanagedType.U1)]
         get {
-            return _status == WyBusValueStatus.EStatusLowBat ? true : false;
+            return _status == WyBusValueStatus.EStatusLowBat;
         }
     }
 
     public bool InvalidRelOffset {
         [return: MarshalAs(UnmanagedType.U1)]
         get {
-            return _status == WyBusValueStatus.EStatusWrongRelOffset ? true : false;
+            return _status == WyBusValueStatus.EStatusWrongRelOffset;
         }
     }
 
     public bool InvalidAbsOffset {
         [return: MarshalAs(UnmanagedType.U1)]
         get {
-            return _status == WyBusValueStatus.EStatusWrongAbsOffset ? true : false;
+            return _status == WyBusValueStatus.EStatusWrongAbsOffset;
         }
     }
 
@@ -242,9 +242,7 @@ public class WyBusInterface {
     /// A new ResourceManager is built on every call; the icon name depends only on the port type.
     /// </summary>
     public Bitmap GetIcon() {
-        ResourceManager resourceManager;
-        Assembly executingAssembly = Assembly.GetExecutingAssembly();
-        resourceManager = new ResourceManager("WyBusCLR.Resource", executingAssembly);
+        ResourceManager resourceManager = new ResourceManager("WyBusCLR.Resource", Assembly.GetExecutingAssembly());
         switch (_portType) {
         // Unspecified and CalsariaConnectMngmnt break out of the switch and fall through to the
         // serial icon below, as do values not listed.
@@ -341,32 +339,22 @@ public class CWyBusVersion
 		this.m_isAlphaRelease = false;
 		// When the top bit is set the value is already in packed form: the low 32 bits are kept as
 		// the version number and the byte in bits 24-31 decides whether it is an alpha release.
-		if ((value & 9223372036854775808UL) != 0UL)
+		if ((value & 0x8000000000000000UL) != 0UL)
 		{
-			this.m_isAlphaRelease = (value & 4278190080UL) == 1174405120UL;
-			this.m_ver = (value & 4294967295UL);
+			this.m_isAlphaRelease = (value & 0xFF000000UL) == 0x46000000UL;
+			this.m_ver = value & uint.MaxValue;
 			return;
 		}
 		// Otherwise the value is a plain decimal version, major times 100 plus minor, and is
 		// repacked as major in bits 24 and up and minor in bits 8-15. For example 312 becomes
 		// major 3, minor 12, giving 0x03000C00.
 		ulong major = value / 100UL;
-		long majorPart = (long)major;
-		long adjustedMajor;
 		// A decimal major of 9 is mapped to 70 before packing, so a decimal 905 packs as
 		// 0x46000500 and sorts above every major below 70.
-		if (majorPart != 9L)
-		{
-			adjustedMajor = majorPart;
-		}
-		else
-		{
-			adjustedMajor = 70L;
-		}
-		majorPart = adjustedMajor;
+		ulong packedMajor = major == 9UL ? 70UL : major;
 		// The minor part is multiplied by 256, so a minor of 256 or more would spill into the
 		// major byte; minor is always below 100 here because of the division.
-		this.m_ver = ((value - major * 100UL) * 256UL | (ulong)(majorPart << 24));
+		this.m_ver = (value - major * 100UL) * 256UL | packedMajor << 24;
 	}
 	public ulong Number
 	{
