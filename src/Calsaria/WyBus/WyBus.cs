@@ -64,14 +64,14 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnAngleReceived(WyBus value0, WyBusMeasuringDevice value1, WyBusValue value2)
+        protected void raise_OnAngleReceived(WyBus wyBus, WyBusMeasuringDevice device, WyBusValue value)
         {
             // The field is copied to a local first, so a concurrent remove cannot make it null
             // between the check and the call.
             AngleReceived angleReceived = this.angleReceived;
             if (angleReceived != null)
             {
-                angleReceived.Invoke(value0, value1, value2);
+                angleReceived.Invoke(wyBus, device, value);
             }
         }
 
@@ -93,12 +93,12 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnDeviceFound(WyBus value0, WyBusDevice value1)
+        protected void raise_OnDeviceFound(WyBus wyBus, WyBusDevice device)
         {
             DeviceFound deviceFound = this.deviceFound;
             if (deviceFound != null)
             {
-                deviceFound.Invoke(value0, value1);
+                deviceFound.Invoke(wyBus, device);
             }
         }
 
@@ -120,12 +120,12 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnDeviceFoundAlways(WyBus value0, WyBusDevice value1, bool value2)
+        protected void raise_OnDeviceFoundAlways(WyBus wyBus, WyBusDevice device, bool newDevice)
         {
             DeviceFoundAlways deviceFoundAlways = this.deviceFoundAlways;
             if (deviceFoundAlways != null)
             {
-                deviceFoundAlways.Invoke(value0, value1, value2);
+                deviceFoundAlways.Invoke(wyBus, device, newDevice);
             }
         }
 
@@ -147,12 +147,12 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnDeviceRemoved(WyBus value0, WyBusDevice value1)
+        protected void raise_OnDeviceRemoved(WyBus wyBus, WyBusDevice device)
         {
             DeviceRemoved deviceRemoved = this.deviceRemoved;
             if (deviceRemoved != null)
             {
-                deviceRemoved.Invoke(value0, value1);
+                deviceRemoved.Invoke(wyBus, device);
             }
         }
 
@@ -174,12 +174,12 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnDeviceStatus(WyBus value0, WyBusDevice value1, EWyBusDeviceStatus value2)
+        protected void raise_OnDeviceStatus(WyBus wyBus, WyBusDevice device, EWyBusDeviceStatus status)
         {
             DeviceStatus deviceStatus = this.deviceStatus;
             if (deviceStatus != null)
             {
-                deviceStatus.Invoke(value0, value1, value2);
+                deviceStatus.Invoke(wyBus, device, status);
             }
         }
 
@@ -201,12 +201,12 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnKeyPressed(WyBus value0, WyBusKeyType value1, string value2)
+        protected void raise_OnKeyPressed(WyBus wyBus, WyBusKeyType keyType, string keyValue)
         {
             KeyPressed keyPressed = this.keyPressed;
             if (keyPressed != null)
             {
-                keyPressed.Invoke(value0, value1, value2);
+                keyPressed.Invoke(wyBus, keyType, keyValue);
             }
         }
 
@@ -228,12 +228,12 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnProgressUpdate(int value0)
+        protected void raise_OnProgressUpdate(int progress)
         {
             ProgressUpdate progressUpdate = this.progressUpdate;
             if (progressUpdate != null)
             {
-                progressUpdate.Invoke(value0);
+                progressUpdate.Invoke(progress);
             }
         }
 
@@ -255,12 +255,12 @@ namespace Calsaria.WyBus
                 GC.KeepAlive(this);
             }
         }
-        protected void raise_OnTemperatureReceived(WyBus value0, WyBusMeasuringDevice value1, WyBusValue value2)
+        protected void raise_OnTemperatureReceived(WyBus wyBus, WyBusMeasuringDevice device, WyBusValue value)
         {
             TemperatureReceived temperatureReceived = this.temperatureReceived;
             if (temperatureReceived != null)
             {
-                temperatureReceived.Invoke(value0, value1, value2);
+                temperatureReceived.Invoke(wyBus, device, value);
             }
         }
         #endregion
@@ -291,8 +291,8 @@ namespace Calsaria.WyBus
         /// The log levels become Info and Info, and port detection becomes All. The remaining
         /// parameters are not forwarded.
         /// </summary>
-        public WyBus (string iniFile, string logFilePath, int maxSizeKb, int backupCount, bool snychLogging, string instanceName,
-            bool LogStdout, bool serarchForLegacyPorts, WyBusLogLevel fileLogLevel, wyBusLib.EPortDetectionType detectionType)
+        public WyBus (string iniFile, string logFilePath, int maxSizeKb, int backupCount, bool synchLogging, string instanceName,
+            bool logStdout, bool searchForLegacyPorts, WyBusLogLevel fileLogLevel, wyBusLib.EPortDetectionType detectionType)
           : this(iniFile, logFilePath, maxSizeKb, backupCount, instanceName, WyBusLogLevel.Info, WyBusLogLevel.Info, Calsaria.WyBus.PortDetectionType.All)
         {
         }
