@@ -417,7 +417,6 @@ public class CWyBusVersion
 		}
 	}
 	[return: MarshalAs(UnmanagedType.U1)]
-	[global::System.Runtime.CompilerServices.SpecialName]
 	public static bool operator ==(CWyBusVersion a, CWyBusVersion b)
 	{
 		return a.m_ver == b.m_ver;
